@@ -110,10 +110,27 @@ namespace ArtAIColonistAvatars
 		/// One client shared by every request; a request running past 90 seconds is cancelled and
 		/// surfaces as TaskCanceledException, which ProcessGenerationJob reports as a timeout.
 		/// </summary>
-		private static readonly HttpClient HttpClient = new HttpClient
+		private static readonly HttpClient HttpClient = new HttpClient(new ApiBaseHandler())
 		{
 			Timeout = TimeSpan.FromSeconds(90)
 		};
+
+		/// <summary>
+		/// When the ARTAI_API_BASE environment variable is set, sends each request to that base
+		/// with the service's host as the first path segment, e.g. {base}/api.openai.com/v1/models.
+		/// </summary>
+		private sealed class ApiBaseHandler : HttpClientHandler
+		{
+			protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+			{
+				string apiBase = Environment.GetEnvironmentVariable("ARTAI_API_BASE");
+				if (!string.IsNullOrWhiteSpace(apiBase))
+				{
+					request.RequestUri = new Uri(apiBase.TrimEnd('/') + "/" + request.RequestUri.Host + request.RequestUri.PathAndQuery);
+				}
+				return base.SendAsync(request, cancellationToken);
+			}
+		}
 
 		/// <summary>
 		/// Display name and prompt block for each art style; a style missing here falls back to the
