@@ -308,8 +308,10 @@ namespace StandIn
                     Aim("slider", string.Join(" ", words.Skip(1).Take(words.Length - 2))).Value = float.Parse(words.Last());
                     break;
                 case "mouse":
+                    Mouse(words[1], new Vector2(float.Parse(words[2]), float.Parse(words[3])), 0f);
+                    break;
                 case "wheel":
-                    Mouse(verb == "wheel" ? "wheel" : words[1], new Vector2(float.Parse(words[words.Length - (verb == "wheel" ? 3 : 2)]), float.Parse(words[words.Length - (verb == "wheel" ? 2 : 1)])), verb == "wheel" ? float.Parse(words.Last()) : 0f);
+                    Mouse(verb, new Vector2(float.Parse(words[1]), float.Parse(words[2])), float.Parse(words[3]));
                     break;
                 case "close":
                     Find.WindowStack.Windows.LastOrDefault()?.Close();

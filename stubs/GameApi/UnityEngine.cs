@@ -16,9 +16,9 @@ namespace UnityEngine
 
         public static void Destroy(Object obj)
         {
-            (obj as Texture)?.bitmap?.Dispose();
             if (obj is Texture texture)
             {
+                texture.bitmap?.Dispose();
                 texture.bitmap = null;
             }
         }

@@ -22,7 +22,6 @@ namespace Verse
 
     public static class Log
     {
-        public static void Message(string text) => Output.Line("Log: " + text);
         public static void Warning(string text) => Output.Line("Warning: " + text);
         public static void Error(string text) => Output.Line("Error: " + text);
     }
@@ -570,8 +569,12 @@ namespace Verse
             foreach (ModContentPack mod in ModContentPack.All)
             {
                 string file = Path.Combine(mod.RootDir, "Textures", itemPath + ".png");
+                if (!File.Exists(file))
+                {
+                    continue;
+                }
                 Texture2D tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-                if (File.Exists(file) && ImageConversion.LoadImage(tex, File.ReadAllBytes(file)))
+                if (ImageConversion.LoadImage(tex, File.ReadAllBytes(file)))
                 {
                     tex.name = itemPath;
                     return tex as T;
