@@ -130,9 +130,8 @@ namespace StandIn
                     if (prompt == "") { Send(ctx, 400, new { error = new { message = "Missing or empty 'prompt'.", type = "invalid_request_error", param = "prompt", code = (string)null } }); return; }
                     string[] size = (Str(doc, "size") ?? "").Split('x');
                     int w = size.Length == 2 ? Dim(size[0], 1024) : 1024, h = size.Length == 2 ? Dim(size[1], 1024) : (xai ? 768 : 1024);
-                    int n = doc.ValueKind == JsonValueKind.Object && doc.TryGetProperty("n", out var ne) && ne.TryGetInt32(out int nv) ? Math.Clamp(nv, 1, 4) : 1;
                     var fmt = xai ? SKEncodedImageFormat.Jpeg : SKEncodedImageFormat.Png;
-                    var data = Enumerable.Range(0, n).Select(i => new { b64_json = Convert.ToBase64String(Render(prompt, i.ToString(), w, h, fmt)), revised_prompt = prompt }).ToList();
+                    var data = new[] { new { b64_json = Convert.ToBase64String(Render(prompt, "", w, h, fmt)), revised_prompt = prompt } };
                     Send(ctx, 200, new { created = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), data });
                     return;
                 }
@@ -148,11 +147,9 @@ namespace StandIn
                     string prompt = f.GetValueOrDefault("prompt", "").Trim();
                     if (prompt == "") { Send(ctx, 400, new { name = "bad_request", errors = new[] { "prompt: cannot be empty" } }); return; }
                     string of = f.GetValueOrDefault("output_format", "png");
-                    var fmt = of == "jpeg" ? SKEncodedImageFormat.Jpeg : of == "png" ? SKEncodedImageFormat.Png : SKEncodedImageFormat.Webp;
-                    byte[] img = of == "jpeg" || of == "png" || of == "webp" ? Render(prompt, f.GetValueOrDefault("seed", "") + f.GetValueOrDefault("style_preset", ""), Dim(f.GetValueOrDefault("width"), 1024), Dim(f.GetValueOrDefault("height"), 1024), fmt) : null;
-                    if (img == null) { Send(ctx, 400, new { name = "bad_request", errors = new[] { "output_format: unsupported value '" + of + "'" } }); return; }
-                    if ((req.Headers["Accept"] ?? "").Contains("application/json")) { Send(ctx, 200, new { image = Convert.ToBase64String(img), finish_reason = "SUCCESS", seed = 0 }); }
-                    else { Write(ctx, 200, "image/" + of, img); }
+                    if (of != "jpeg" && of != "png") { Send(ctx, 400, new { name = "bad_request", errors = new[] { "output_format: unsupported value '" + of + "'" } }); return; }
+                    var fmt = of == "jpeg" ? SKEncodedImageFormat.Jpeg : SKEncodedImageFormat.Png;
+                    Write(ctx, 200, "image/" + of, Render(prompt, f.GetValueOrDefault("style_preset", ""), Dim(f.GetValueOrDefault("width"), 1024), Dim(f.GetValueOrDefault("height"), 1024), fmt));
                     return;
                 }
             }
