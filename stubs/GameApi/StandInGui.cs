@@ -56,6 +56,8 @@ namespace StandIn
         public static Input Pending;
         public static Window EventWindow;
         public static Event PendingEvent;
+        /// <summary>Textures made and not yet destroyed.</summary>
+        public static int LiveTextures;
 
         private static Window current;
         private static int index;

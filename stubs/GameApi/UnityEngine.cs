@@ -16,9 +16,10 @@ namespace UnityEngine
 
         public static void Destroy(Object obj)
         {
-            if (obj is Texture texture)
+            if (obj is Texture texture && texture.bitmap != null)
             {
-                texture.bitmap?.Dispose();
+                Gui.LiveTextures--;
+                texture.bitmap.Dispose();
                 texture.bitmap = null;
             }
         }
@@ -116,6 +117,7 @@ namespace UnityEngine
         internal Texture(int width, int height)
         {
             bitmap = new SKBitmap(width, height, SKColorType.Rgba8888, SKAlphaType.Unpremul);
+            Gui.LiveTextures++;
         }
 
         public int width => bitmap.Width;
@@ -198,7 +200,8 @@ namespace UnityEngine
             {
                 return false;
             }
-            using SKBitmap decoded = SKBitmap.Decode(data);
+            using SKCodec codec = SKCodec.Create(SKData.CreateCopy(data));
+            using SKBitmap decoded = codec == null ? null : SKBitmap.Decode(codec);
             if (decoded == null)
             {
                 return false;
