@@ -614,7 +614,8 @@ namespace ArtAIColonistAvatars
 
 		/// <summary>
 		/// Returns the cached texture, or loads the active file from disk and caches it. A missing
-		/// file is not remembered, so each call checks disk again until an avatar is saved.
+		/// file is not remembered, so each call checks disk again until an avatar is saved. A file
+		/// that fails to decode is remembered as null until the next save, restore or reset.
 		/// </summary>
 		public static Texture2D GetAvatar(Pawn pawn)
 		{
@@ -640,6 +641,8 @@ namespace ArtAIColonistAvatars
 					TextureCache[key] = texture;
 					return texture;
 				}
+				UnityEngine.Object.Destroy(texture);
+				TextureCache[key] = null;
 			}
 			catch (Exception ex)
 			{

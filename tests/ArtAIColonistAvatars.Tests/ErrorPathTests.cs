@@ -1,3 +1,4 @@
+using StandIn;
 using Xunit;
 
 namespace ArtAIColonistAvatars.Tests
@@ -23,6 +24,9 @@ namespace ArtAIColonistAvatars.Tests
             string screen = play.Run("load colony", "select Ann", "gizmo AI portrait");
             Assert.Contains("label: No portrait yet.", screen);
             Assert.Contains("[Generate]", screen);
+            int live = Gui.LiveTextures;
+            play.Run("frame 5");
+            Assert.Equal(live, Gui.LiveTextures);
 
             Assert.Contains("label: No portrait yet.", play.Run("click < Prev"));
             play.Run("click Export PNG");
