@@ -96,9 +96,9 @@ namespace ArtAIColonistAvatars
                 }
                 if (Widgets.ButtonText(new Rect(x + w - navW, y, navW, 26f), "ArtAI_Next".Translate() + " >"))
                 {
-                    // Next from the current view starts at 0 and steps to 1. With 3 versions,
-                    // index 2 wraps to 0.
-                    if (historyIndex < 0) historyIndex = 0;
+                    // Next from the current view starts at versions-1 and wraps to 0, the
+                    // oldest. With 3 versions, index 2 wraps to 0.
+                    if (historyIndex < 0) historyIndex = versions - 1;
                     historyIndex = (historyIndex + 1) % versions;
                     RefreshHistoryTex();
                 }
