@@ -239,9 +239,9 @@ namespace ArtAIColonistAvatars
 
 		/// <summary>
 		/// Destroys every cached texture and clears the cache, in-progress counts, errors and job
-		/// queue. Actions already posted to MainThreadActions stay, so results of requests already
-		/// sent can still be saved and reported afterwards; FinishGenerationJob tolerates the
-		/// missing counts.
+		/// queue; each dropped job's callback is called. Actions already posted to
+		/// MainThreadActions stay, so results of requests already sent can still be saved and
+		/// reported afterwards; FinishGenerationJob tolerates the missing counts.
 		/// </summary>
 		public static void ResetCache()
 		{
@@ -255,9 +255,13 @@ namespace ArtAIColonistAvatars
 			LastError.Clear();
 			lock (GenerationQueueLock)
 			{
+				// Dropped jobs still report as finished, so a batch's progress reaches its total.
+				foreach (AvatarGenerationJob job in GenerationQueue)
+				{
+					job.OnFinished?.Invoke();
+				}
+				// A running worker keeps the flag and clears it itself once the queue is empty.
 				GenerationQueue.Clear();
-				// Lets the next EnqueueGenerationJob start a fresh worker.
-				generationWorkerRunning = false;
 			}
 		}
 
