@@ -200,7 +200,8 @@ namespace UnityEngine
             {
                 return false;
             }
-            using SKCodec codec = SKCodec.Create(SKData.CreateCopy(data));
+            using SKData encoded = SKData.CreateCopy(data);
+            using SKCodec codec = SKCodec.Create(encoded);
             using SKBitmap decoded = codec == null ? null : SKBitmap.Decode(codec);
             if (decoded == null)
             {
