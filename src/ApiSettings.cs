@@ -13,7 +13,7 @@ namespace ArtAIColonistAvatars
         Grok,
     }
 
-    /// <summary>Доступные стили генерации.</summary>
+    /// <summary>Art styles offered for generation.</summary>
     public enum ArtStyle
     {
         SemiRealistic,

@@ -34,7 +34,7 @@ namespace ArtAIColonistAvatars
             var fg = new Color(0.75f, 0.90f, 1f, 1f);
             var pixels = new Color[64 * 64];
             for (int y = 0; y < 64; y++) for (int x = 0; x < 64; x++) pixels[y * 64 + x] = bg;
-            // Sparkle: Kreuz + Diagonalen
+            // Sparkle: a cross plus both diagonals
             for (int i = 14; i < 50; i++) { pixels[32 * 64 + i] = fg; pixels[i * 64 + 32] = fg; }
             // Paints both diagonals through the centre: (32+i, 32+i) and (32+i, 32-i), with i from
             // -12 to 12, so every index stays in 20..44.

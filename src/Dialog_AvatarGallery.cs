@@ -15,7 +15,7 @@ using Verse;
 namespace ArtAIColonistAvatars
 {
     /// <summary>
-    /// Окно-галерея: все колонисты со всех карт в сетке с превью и кнопками.
+    /// Gallery window: every colonist from every map in a grid of previews, with a batch button.
     /// </summary>
     public sealed class Dialog_AvatarGallery : Window
     {
@@ -61,7 +61,7 @@ namespace ArtAIColonistAvatars
             Text.Font = GameFont.Small;
             titleY += 34f;
 
-            // Кнопка "сгенерировать всем недостающим".
+            // Button that generates portraits for everyone who lacks one.
             float btnW = 160f;
             // This list is rebuilt every frame. Pawns that are already generating are left out so
             // they are not requested twice.
