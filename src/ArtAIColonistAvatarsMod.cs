@@ -322,7 +322,7 @@ namespace ArtAIColonistAvatars
             int currentId = selectedPawn.thingIDNumber;
 
             // Check if avatar exists
-            UnityEngine.Texture2D avatar = AvatarStorage.GetAvatar(selectedPawn);
+            Texture2D avatar = AvatarStorage.GetAvatar(selectedPawn);
             // With no portrait yet, the panel closes but the id is still recorded, so when the
             // portrait arrives the panel is opened anew for that pawn through its constructor.
             if (avatar == null)

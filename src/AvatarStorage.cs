@@ -1473,7 +1473,7 @@ namespace ArtAIColonistAvatars
 				$"- sex: {pawn.gender}\n" +
 				$"- biological age: {age} ({lifeStage})\n" +
 				"- body build: " + bodyBuild + "\n" +
-				"- skin color: " + SkinColorName(pawn.story?.SkinColor ?? UnityEngine.Color.gray) + "\n" +
+				"- skin color: " + SkinColorName(pawn.story?.SkinColor ?? Color.gray) + "\n" +
 				"- hair style def: " + (pawn.story?.hairDef?.defName ?? "Unknown") + "\n" +
 				"- hair length: " + hairLength + "\n" +
 				"- beard def: " + (pawn.style?.beardDef?.defName ?? "None") + "\n" +
@@ -1523,7 +1523,7 @@ namespace ArtAIColonistAvatars
 			sb.AppendLine($"Gender: {pawn.gender}");
 			sb.AppendLine($"Biological age: {Mathf.FloorToInt(pawn.ageTracker.AgeBiologicalYearsFloat)}");
 			sb.AppendLine("Body build: " + DescribeBodyType(pawn.story?.bodyType?.defName));
-			sb.AppendLine("Skin color: " + SkinColorName(pawn.story?.SkinColor ?? UnityEngine.Color.gray));
+			sb.AppendLine("Skin color: " + SkinColorName(pawn.story?.SkinColor ?? Color.gray));
 			sb.AppendLine("Hair color: " + HairColorName(GetHairColor(pawn)));
 			sb.AppendLine("Hair style: " + (pawn.story?.hairDef?.defName ?? "Unknown"));
 			sb.AppendLine("Hair length: " + InferHairLength(pawn.story?.hairDef?.defName));
@@ -1557,17 +1557,17 @@ namespace ArtAIColonistAvatars
 			return sb.ToString();
 		}
 
-		private static string SkinColorName(UnityEngine.Color color)
+		private static string SkinColorName(Color color)
 		{
 			return FindClosestColorName(color, SkinPalette);
 		}
 
-		private static string HairColorName(UnityEngine.Color color)
+		private static string HairColorName(Color color)
 		{
 			return FindClosestColorName(color, HairPalette);
 		}
 
-		private static string EyeColorName(UnityEngine.Color color)
+		private static string EyeColorName(Color color)
 		{
 			return FindClosestColorName(color, EyePalette);
 		}
@@ -1578,7 +1578,7 @@ namespace ArtAIColonistAvatars
 		/// pure white (255,255,255) is 850 from hair "white" (240,240,235) and 3550 from "platinum
 		/// blonde", so it returns "white". An empty palette returns "unknown".
 		/// </summary>
-		private static string FindClosestColorName(UnityEngine.Color color, (string Name, int R, int G, int B)[] palette)
+		private static string FindClosestColorName(Color color, (string Name, int R, int G, int B)[] palette)
 		{
 			int r = Mathf.RoundToInt(color.r * 255f);
 			int g = Mathf.RoundToInt(color.g * 255f);
@@ -1607,55 +1607,55 @@ namespace ArtAIColonistAvatars
 		/// type of the story object, so either form is read. Gray is used when neither yields a
 		/// Color or the pawn has no story.
 		/// </summary>
-		private static UnityEngine.Color GetHairColor(Pawn pawn)
+		private static Color GetHairColor(Pawn pawn)
 		{
 			if (pawn?.story == null)
 			{
-				return UnityEngine.Color.gray;
+				return Color.gray;
 			}
 
 			Type type = pawn.story.GetType();
 
-			FieldInfo field = type.GetField("hairColor", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
-			if (field != null && field.GetValue(pawn.story) is UnityEngine.Color color)
+			FieldInfo field = type.GetField("hairColor", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+			if (field != null && field.GetValue(pawn.story) is Color color)
 			{
 				return color;
 			}
 
-			PropertyInfo prop = type.GetProperty("HairColor", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
-			if (prop != null && prop.GetValue(pawn.story, null) is UnityEngine.Color propColor)
+			PropertyInfo prop = type.GetProperty("HairColor", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+			if (prop != null && prop.GetValue(pawn.story, null) is Color propColor)
 			{
 				return propColor;
 			}
 
-			return UnityEngine.Color.gray;
+			return Color.gray;
 		}
 
 		/// <summary>
 		/// Same lookup as GetHairColor for eye color, with a fixed fallback color.
 		/// </summary>
-		private static UnityEngine.Color GetEyeColor(Pawn pawn)
+		private static Color GetEyeColor(Pawn pawn)
 		{
 			if (pawn?.story == null)
 			{
-				return new UnityEngine.Color(0.2f, 0.3f, 0.35f, 1f);
+				return new Color(0.2f, 0.3f, 0.35f, 1f);
 			}
 
 			Type type = pawn.story.GetType();
 
-			FieldInfo field = type.GetField("eyeColor", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
-			if (field != null && field.GetValue(pawn.story) is UnityEngine.Color color)
+			FieldInfo field = type.GetField("eyeColor", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+			if (field != null && field.GetValue(pawn.story) is Color color)
 			{
 				return color;
 			}
 
-			PropertyInfo prop = type.GetProperty("EyeColor", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
-			if (prop != null && prop.GetValue(pawn.story, null) is UnityEngine.Color propColor)
+			PropertyInfo prop = type.GetProperty("EyeColor", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+			if (prop != null && prop.GetValue(pawn.story, null) is Color propColor)
 			{
 				return propColor;
 			}
 
-			return new UnityEngine.Color(0.2f, 0.3f, 0.35f, 1f);
+			return new Color(0.2f, 0.3f, 0.35f, 1f);
 		}
 
 		/// <summary>

@@ -71,7 +71,7 @@ namespace ArtAIColonistAvatars
             else
             {
                 Widgets.DrawBoxSolid(previewRect, new Color(0.18f, 0.18f, 0.18f, 1f));
-                Widgets.Label(GenUI.ContractedBy(previewRect, 8f), "ArtAI_NoAvatar".Translate());
+                Widgets.Label(previewRect.ContractedBy(8f), "ArtAI_NoAvatar".Translate());
             }
             y = previewRect.yMax + 6f;
 
