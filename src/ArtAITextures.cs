@@ -40,9 +40,9 @@ namespace ArtAIColonistAvatars
             // -12 to 12, so every index stays in 20..44.
             for (int i = -12; i <= 12; i++)
             {
-                int x = 32 + i, y = 32 + i, ax = 32 + i, bx = 32 - i;
+                int x = 32 + i, y = 32 + i, ax = 32 + i, ay = 32 - i;
                 if (x >= 0 && x < 64 && y >= 0 && y < 64) pixels[y * 64 + x] = fg;
-                if (ax >= 0 && ax < 64 && bx >= 0 && bx < 64) pixels[bx * 64 + ax] = fg;
+                if (ax >= 0 && ax < 64 && ay >= 0 && ay < 64) pixels[ay * 64 + ax] = fg;
             }
             tex.SetPixels(pixels);
             tex.Apply();
