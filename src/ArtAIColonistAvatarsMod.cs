@@ -95,13 +95,13 @@ namespace ArtAIColonistAvatars
         /// </summary>
         public override void DoSettingsWindowContents(Rect inRect)
         {
-            Listing_Standard l = new Listing_Standard();
-            l.Begin(inRect);
-            l.Label("ArtAI_Provider".Translate());
+            Listing_Standard listing = new Listing_Standard();
+            listing.Begin(inRect);
+            listing.Label("ArtAI_Provider".Translate());
             // Chained conditionals turn the provider into the button caption; a value that matches
             // none of the first four shows "Stability AI".
             string currentProvider = Settings.provider == AiProvider.Gemini ? "Gemini" : Settings.provider == AiProvider.OpenAI ? "OpenAI" : Settings.provider == AiProvider.Pollinations ? "Pollinations (free)" : Settings.provider == AiProvider.Grok ? "Grok (xAI)" : "Stability AI";
-            if (l.ButtonText(currentProvider))
+            if (listing.ButtonText(currentProvider))
             {
                 // Picking an option only sets Settings.provider; the provider-specific fields
                 // below switch on the next redraw.
@@ -136,45 +136,45 @@ namespace ArtAIColonistAvatars
             // has no key field and no gap line.
             if (Settings.provider == AiProvider.Gemini)
             {
-                l.GapLine();
-                l.Label("ArtAI_ApiKey".Translate());
-                Settings.apiKey = l.TextEntry(Settings.apiKey);
-                l.Label("ArtAI_GeminiModel".Translate());
-                Settings.geminiModel = l.TextEntry(Settings.geminiModel);
+                listing.GapLine();
+                listing.Label("ArtAI_ApiKey".Translate());
+                Settings.apiKey = listing.TextEntry(Settings.apiKey);
+                listing.Label("ArtAI_GeminiModel".Translate());
+                Settings.geminiModel = listing.TextEntry(Settings.geminiModel);
             }
             else if (Settings.provider == AiProvider.OpenAI)
             {
-                l.GapLine();
-                l.Label("ArtAI_ApiKey".Translate());
-                Settings.apiKey = l.TextEntry(Settings.apiKey);
-                l.Label("ArtAI_OpenAiModel".Translate());
-                Settings.openAiModel = l.TextEntry(Settings.openAiModel);
+                listing.GapLine();
+                listing.Label("ArtAI_ApiKey".Translate());
+                Settings.apiKey = listing.TextEntry(Settings.apiKey);
+                listing.Label("ArtAI_OpenAiModel".Translate());
+                Settings.openAiModel = listing.TextEntry(Settings.openAiModel);
             }
             else if (Settings.provider == AiProvider.Pollinations)
             {
-                l.Label("ArtAI_PollinationsModel".Translate());
-                Settings.pollinationsModel = l.TextEntry(Settings.pollinationsModel);
+                listing.Label("ArtAI_PollinationsModel".Translate());
+                Settings.pollinationsModel = listing.TextEntry(Settings.pollinationsModel);
             }
             else if (Settings.provider == AiProvider.Stability)
             {
-                l.GapLine();
-                l.Label("ArtAI_ApiKey".Translate());
-                Settings.apiKey = l.TextEntry(Settings.apiKey);
-                l.Label("ArtAI_StabilityStyle".Translate());
-                Settings.stabilityStylePreset = l.TextEntry(Settings.stabilityStylePreset);
+                listing.GapLine();
+                listing.Label("ArtAI_ApiKey".Translate());
+                Settings.apiKey = listing.TextEntry(Settings.apiKey);
+                listing.Label("ArtAI_StabilityStyle".Translate());
+                Settings.stabilityStylePreset = listing.TextEntry(Settings.stabilityStylePreset);
             }
             else if (Settings.provider == AiProvider.Grok)
             {
-                l.GapLine();
-                l.Label("ArtAI_ApiKey".Translate());
-                Settings.apiKey = l.TextEntry(Settings.apiKey);
-                l.Label("ArtAI_GrokModel".Translate());
-                Settings.grokModel = l.TextEntry(Settings.grokModel);
+                listing.GapLine();
+                listing.Label("ArtAI_ApiKey".Translate());
+                Settings.apiKey = listing.TextEntry(Settings.apiKey);
+                listing.Label("ArtAI_GrokModel".Translate());
+                Settings.grokModel = listing.TextEntry(Settings.grokModel);
             }
 
-            l.GapLine();
-            l.Label("ArtAI_ArtStyleLabel".Translate());
-            if (l.ButtonText(AvatarStorage.GetStyleName(Settings.artStyle)))
+            listing.GapLine();
+            listing.Label("ArtAI_ArtStyleLabel".Translate());
+            if (listing.ButtonText(AvatarStorage.GetStyleName(Settings.artStyle)))
             {
                 List<FloatMenuOption> styleOptions = new List<FloatMenuOption>();
                 foreach (ArtStyle style in Enum.GetValues(typeof(ArtStyle)))
@@ -190,21 +190,21 @@ namespace ArtAIColonistAvatars
                 Find.WindowStack.Add(new FloatMenu(styleOptions));
             }
 
-            l.CheckboxLabeled("ArtAI_UseMood".Translate(), ref Settings.useMoodExpression);
-            l.CheckboxLabeled("ArtAI_ShowHud".Translate(), ref Settings.showHud);
+            listing.CheckboxLabeled("ArtAI_UseMood".Translate(), ref Settings.useMoodExpression);
+            listing.CheckboxLabeled("ArtAI_ShowHud".Translate(), ref Settings.showHud);
 
-            l.GapLine();
-            l.Label($"{"ArtAI_MaxPixels".Translate()}: {Settings.maxPixels}");
+            listing.GapLine();
+            listing.Label($"{"ArtAI_MaxPixels".Translate()}: {Settings.maxPixels}");
             // Slider returns a float, which is rounded to a whole pixel count; for example, 191.6
             // becomes 192.
-            Settings.maxPixels = Mathf.RoundToInt(l.Slider(Settings.maxPixels, 96f, 512f));
-            l.Label($"{"ArtAI_JpegQuality".Translate()}: {Settings.jpegQuality}");
-            Settings.jpegQuality = Mathf.RoundToInt(l.Slider(Settings.jpegQuality, 40f, 90f));
+            Settings.maxPixels = Mathf.RoundToInt(listing.Slider(Settings.maxPixels, 96f, 512f));
+            listing.Label($"{"ArtAI_JpegQuality".Translate()}: {Settings.jpegQuality}");
+            Settings.jpegQuality = Mathf.RoundToInt(listing.Slider(Settings.jpegQuality, 40f, 90f));
 
-            l.GapLine();
+            listing.GapLine();
             // While a test runs, the button shows the in-progress label and the && check ignores
             // clicks, so only one test is started at a time.
-            if (l.ButtonText(providerTestInProgress ? "ArtAI_TestProviderInProgress".Translate() : "ArtAI_TestProvider".Translate()) && !providerTestInProgress)
+            if (listing.ButtonText(providerTestInProgress ? "ArtAI_TestProviderInProgress".Translate() : "ArtAI_TestProvider".Translate()) && !providerTestInProgress)
             {
                 providerTestInProgress = true;
                 providerTestResult = string.Empty;
@@ -245,10 +245,10 @@ namespace ArtAIColonistAvatars
 
             if (!string.IsNullOrWhiteSpace(providerTestResult))
             {
-                l.Label("ArtAI_TestResult".Translate() + " " + providerTestResult);
+                listing.Label("ArtAI_TestResult".Translate() + " " + providerTestResult);
             }
 
-            l.End();
+            listing.End();
             // Saves the settings at the end of every draw, so edits persist without a separate
             // confirm step.
             Settings.Write();
