@@ -253,15 +253,19 @@ namespace ArtAIColonistAvatars
 			TextureCache.Clear();
 			InProgress.Clear();
 			LastError.Clear();
+			List<AvatarGenerationJob> dropped;
 			lock (GenerationQueueLock)
 			{
-				// Dropped jobs still report as finished, so a batch's progress reaches its total.
-				foreach (AvatarGenerationJob job in GenerationQueue)
-				{
-					job.OnFinished?.Invoke();
-				}
+				dropped = GenerationQueue.ToList();
 				// A running worker keeps the flag and clears it itself once the queue is empty.
 				GenerationQueue.Clear();
+			}
+
+			// Dropped jobs still report as finished, so a batch's progress reaches its total. The
+			// callbacks run outside the lock the worker needs.
+			foreach (AvatarGenerationJob job in dropped)
+			{
+				job.OnFinished?.Invoke();
 			}
 		}
 
